@@ -121,17 +121,16 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private readonly ConfigFile file;
+        private readonly T defaultValue;
         private T value;
 
         internal ConfigEntry(ConfigFile file, string section, string key, ConfigDescription description, T defaultValue)
             : base(section, key, description)
         {
             this.file = file;
-            DefaultValue = defaultValue;
+            this.defaultValue = defaultValue;
             value = Clamp(defaultValue);
         }
-
-        public T DefaultValue { get; }
 
         /// <summary>A value out of the acceptable range is clamped; a change is saved.</summary>
         public T Value
@@ -169,7 +168,7 @@ namespace BepInEx.Configuration
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
             {
-                value = Clamp(DefaultValue);
+                value = Clamp(defaultValue);
             }
         }
     }

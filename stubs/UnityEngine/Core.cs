@@ -208,8 +208,8 @@ namespace UnityEngine
     {
         private Transform parentTransform;
         private readonly List<Transform> children = new List<Transform>();
+        private Vector3 localPosition;
 
-        public Vector3 localPosition { get; set; }
         public Vector3 localEulerAngles { get; set; }
         public Transform parent { get { return parentTransform; } }
 

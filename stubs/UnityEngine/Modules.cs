@@ -104,13 +104,11 @@ namespace Unity.Netcode
         private uint GlobalObjectIdHash = 0;
 
         public uint PrefabIdHash { get { return GlobalObjectIdHash; } }
-        public bool IsSpawned { get; private set; }
 
         public void Spawn(bool destroyWithScene = false)
         {
             NetworkManager manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsServer) throw new InvalidOperationException("Only the server can spawn NetworkObjects.");
-            IsSpawned = true;
             manager.SpawnedObjects.Add(this);
         }
     }
