@@ -243,7 +243,7 @@ namespace InteriorMinimap.Example
         }
 
         /// <summary>Prints the add-on's canvas as it stands and writes the map texture to the file.</summary>
-        public void Screen(string file)
+        private void Screen(string file)
         {
             Console.WriteLine("== screen " + file + " at " + Time.time.ToString("0.00", CultureInfo.InvariantCulture) + " s");
             Canvas canvas = Object.FindObjectsOfType<Canvas>(true).FirstOrDefault();
