@@ -248,21 +248,21 @@ namespace InteriorMinimap
         private void FillSlits()
         {
             var cells = new List<int>();
-            var hs = new List<float>();
+            var heights = new List<float>();
             // Border cells are skipped, so both opposite neighbours always exist.
             for (int z = 1; z < Height - 1; z++)
             {
                 for (int x = 1; x < Width - 1; x++)
                 {
                     int cell = z * Width + x;
-                    TryFillPair(cell, cell - 1, cell + 1, cells, hs); // eixo X
-                    TryFillPair(cell, cell - Width, cell + Width, cells, hs); // eixo Z
+                    TryFillPair(cell, cell - 1, cell + 1, cells, heights); // eixo X
+                    TryFillPair(cell, cell - Width, cell + Width, cells, heights); // eixo Z
                 }
             }
             // New heights are collected first and applied afterwards, so a freshly filled cell
             // cannot itself seed another fill within the same pass. Repeated entries for one cell
             // merge in AddHeight.
-            for (int i = 0; i < cells.Count; i++) AddHeight(cells[i], hs[i]);
+            for (int i = 0; i < cells.Count; i++) AddHeight(cells[i], heights[i]);
         }
 
         /// <summary>

@@ -233,32 +233,32 @@ namespace InteriorMinimap
             bounds = new Bounds();
             // Becomes true once any renderer bounds have been taken in, and it is the result of
             // the method.
-            bool first = false;
+            bool hasBounds = false;
             // Primeiro os renderizadores dos tiles; se nenhum servir, os de todo o interior.
 
             foreach (DunGen.Tile tile in dungeon.AllTiles)
             {
                 if (tile == null) continue;
                 foreach (MeshRenderer r in tile.GetComponentsInChildren<MeshRenderer>())
-                    Encapsulate(ref bounds, ref first, r.bounds);
+                    Encapsulate(ref bounds, ref hasBounds, r.bounds);
             }
-            if (!first)
+            if (!hasBounds)
             {
                 foreach (MeshRenderer r in dungeon.GetComponentsInChildren<MeshRenderer>())
-                    Encapsulate(ref bounds, ref first, r.bounds);
+                    Encapsulate(ref bounds, ref hasBounds, r.bounds);
             }
-            return first;
+            return hasBounds;
         }
 
         // Ignora renderizadores gigantes (acima de 400 m), que distorceriam os limites.
-        private static void Encapsulate(ref Bounds bounds, ref bool has, Bounds b)
+        private static void Encapsulate(ref Bounds bounds, ref bool hasBounds, Bounds b)
         {
             // Bounds are only accepted when every axis is at most 400 m.
             if (b.size.x > 400f || b.size.y > 400f || b.size.z > 400f) return;
-            if (!has)
+            if (!hasBounds)
             {
                 bounds = b;
-                has = true;
+                hasBounds = true;
                 return;
             }
             bounds.Encapsulate(b);
