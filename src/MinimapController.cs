@@ -163,8 +163,7 @@ namespace InteriorMinimap
             RoundManager rm = RoundManager.Instance;
             if (rm == null || !rm.dungeonCompletedGenerating) return null;
             if (rm.dungeonGenerator == null || rm.dungeonGenerator.Generator == null) return null;
-            DunGen.Dungeon dungeon = rm.dungeonGenerator.Generator.CurrentDungeon;
-            return dungeon != null ? dungeon : null;
+            return rm.dungeonGenerator.Generator.CurrentDungeon;
         }
 
         private static PlayerControllerB LocalPlayer()
@@ -281,7 +280,7 @@ namespace InteriorMinimap
                 var door = new DoorMarker();
                 door.Position = entrance.transform.position;
                 door.IsMain = entrance.entranceId == 0;
-                door.Revealed = wasRevealed.TryGetValue(door.Position, out door.Revealed) && door.Revealed;
+                wasRevealed.TryGetValue(door.Position, out door.Revealed);
                 doors.Add(door);
             }
         }
@@ -299,8 +298,7 @@ namespace InteriorMinimap
             fadedFloor.a = 0.45f;
             Color fadedWall = Color.Lerp(wall, Color.black, 0.6f);
             fadedWall.a = 0.55f;
-            map.Paint(pixels, currentFloorY,
-                (Color32)floor, (Color32)wall, (Color32)fadedFloor, (Color32)fadedWall);
+            map.Paint(pixels, currentFloorY, floor, wall, fadedFloor, fadedWall);
             // The whole buffer is uploaded after the partial repaint, because Paint only wrote the
             // revealed box.
             texture.SetPixels32(pixels);

@@ -167,7 +167,7 @@ namespace InteriorMinimap
 
             Vector2 playerMap = new Vector2(playerPos.x - map.OriginX, playerPos.z - map.OriginZ);
 
-            float contentW = 0f, contentH = 0f, zoom;
+            float contentW, contentH, zoom;
             Vector2 mapCenter;
             float iconSize;
             float arrowSize;
