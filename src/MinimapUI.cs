@@ -120,7 +120,7 @@ namespace InteriorMinimap
             legendRect.anchorMin = new Vector2(0f, 0f);
             legendRect.anchorMax = new Vector2(1f, 0f);
             legendRect.pivot = new Vector2(0.5f, 0f);
-            legendRect.anchoredPosition = new Vector2(0f, 3f);
+            legendRect.anchoredPosition = new Vector2(0f, Border);
             // Spans the panel width less 18 units of padding and sits 3 units above the bottom,
             // inside the strip that Stretch leaves below the expanded viewport.
             legendRect.sizeDelta = new Vector2(-18f, LegendHeight);
@@ -418,7 +418,7 @@ namespace InteriorMinimap
 
             // The white fill is the same shape shrunk around its center, so the full
             // shape shows as a dark outline around it.
-            Vector2 outlineCenter = new Vector2(32f, LegendHeight);
+            Vector2 outlineCenter = new Vector2(32f, 30f);
 
             for (int y = 0; y < size; y++)
             {
